@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Extensions;

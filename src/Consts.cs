@@ -1,5 +1,3 @@
-using Resto.Front.Api.UI;
-
 namespace Get.Front.Plugin.CoffeeMachine
 {
     public static class Consts
