@@ -27,10 +27,18 @@ namespace Get.Front.Plugin.CoffeeMachine
             if (Config.Default.PrintInfo) PrintPaymentTypes();
 
             // Takes the default table of the group whose main terminal is this host. If there is
-            // no such group DefaultTable is null, and the next line throws.
+            // no such group, the plugin shows an error and does not start.
             DefaultTable = PluginContext.Operations.GetTerminalsGroups()
                 .Where(g => g.MainTerminal?.Id == PluginContext.Operations.GetHostTerminal().Id).Select(g => g.DefaultTable)
                 .FirstOrDefault();
+
+            if (DefaultTable == null)
+            {
+                PluginContext.Operations.AddErrorMessage("Get.Front.Plugin.CoffeeMachine: Не удается найти стол по умолчанию для этого терминала", "Get.Front.Plugin.CoffeeMachine");
+                PluginContext.Log.Warn("Can not find default table: host terminal is not the main terminal of any terminal group");
+
+                return;
+            }
 
             PluginContext.Log.Info($"table id {DefaultTable.Id}");
 

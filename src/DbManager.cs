@@ -65,38 +65,41 @@ namespace Get.Front.Plugin.CoffeeMachine
         /// </summary>
         public static string GetValueByKey(string key)
         {
-            var conn = new SQLiteConnection(connectionString);
-            conn.ConnectionString = connectionString;
-            conn.Open();
-
-            var prepQuery = GET_CACHED_VALUES;
-
-            var value = "";
-
-            using (var cmd = new SQLiteCommand(conn))
+            using (var conn = new SQLiteConnection(connectionString))
             {
-                cmd.CommandText = prepQuery;
-                cmd.CommandType = CommandType.Text;
-                cmd.Parameters.AddWithValue("@key", key);
+                conn.ConnectionString = connectionString;
+                conn.Open();
 
-                var reader = cmd.ExecuteReader();
+                var prepQuery = GET_CACHED_VALUES;
 
-                var rows = new List<string[]>();
-                while (reader.Read())
+                var value = "";
+
+                using (var cmd = new SQLiteCommand(conn))
                 {
-                    var row = new string[reader.FieldCount];
-                    for (var i = 0; i < reader.FieldCount; i++) row[i] = reader.GetValue(i).ToString();
-                    rows.Add(row);
+                    cmd.CommandText = prepQuery;
+                    cmd.CommandType = CommandType.Text;
+                    cmd.Parameters.AddWithValue("@key", key);
+
+                    var rows = new List<string[]>();
+                    using (var reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            var row = new string[reader.FieldCount];
+                            for (var i = 0; i < reader.FieldCount; i++) row[i] = reader.GetValue(i).ToString();
+                            rows.Add(row);
+                        }
+                    }
+
+                    // Index 2 is the value column, since SELECT * returns id, key, value in table
+                    // order.
+                    value = rows.FirstOrDefault()?[2];
                 }
 
-                // Index 2 is the value column, since SELECT * returns id, key, value in table
-                // order.
-                value = rows.FirstOrDefault()?[2];
+                conn.Close();
+
+                return value;
             }
-
-            conn.Close();
-
-            return value;
         }
 
         /// <summary>

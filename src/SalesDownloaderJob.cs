@@ -33,10 +33,11 @@ namespace Get.Front.Plugin.CoffeeMachine
         {
             cancelTokenSource = new CancellationTokenSource();
             cancellationToken = cancelTokenSource.Token;
+            var token = cancellationToken;
 
             Task.Run(() =>
             {
-                while (!cancellationToken.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     Task.Delay(Config.Default.ObservarTimeoutInSec * 1000).Wait();
                     Execute();
@@ -66,59 +67,65 @@ namespace Get.Front.Plugin.CoffeeMachine
                 List<GetSalesResp> getSalesResp = apiClient.GetSales(lastUpdate, nextUpdate, Config.Default.DeviceId, resp.Token);
 
                 var createdOrders = new List<IOrder>();
-                // Every order below is created and paid with this PIN's credentials.
-                var creds = PluginContext.Operations.AuthenticateByPin("12344321");
+                // Every order below is created and paid with the configured PIN's credentials.
+                var creds = PluginContext.Operations.AuthenticateByPin(Config.Default.Pin);
 
                 foreach (GetSalesResp sale in getSalesResp)
                 {
-                    // Sales without CodeExt are skipped, and because the window then moves past
-                    // them, they are not fetched again.
-                    if (!sale.CodeExt.HasValue)
+                    try
                     {
-                        PluginContext.Log.Error($"sale with id: {sale.Id} not contatins codeExt");
-                        continue;
+                        // Sales without CodeExt are skipped, and because the window then moves past
+                        // them, they are not fetched again.
+                        if (!sale.CodeExt.HasValue)
+                        {
+                            PluginContext.Log.Error($"sale with id: {sale.Id} not contatins codeExt");
+                            continue;
+                        }
+
+                        IReadOnlyList<IProduct> products =  PluginContext.Operations.GetActiveProducts();
+                        var pluCode = Helpers.ConvertPluToCode(sale.StockId);
+
+                        // The product is matched by its id against CodeExt; pluCode is computed but
+                        // not used in the match. A StockId that fails to parse, like any failure in
+                        // this sale, is logged and the sale is skipped.
+                        IProduct product = products.Where(p => p.Id == sale.CodeExt.Value).FirstOrDefault();
+
+                        if (product == null)
+                        {
+                            PluginContext.Log.Error($"Can not find product with index: {sale.CodeExt.Value} " +
+                                                    $"for sale with id {sale.Id}");
+                            continue;
+                        }
+
+                        IEditSession edit = PluginContext.Operations.CreateEditSession();
+                        var terminalGroup = PluginContext.Operations.GetTerminalsGroups();
+                        var newOrderStub = edit.CreateOrder(new List<ITable> { CoffeeMachinePlugin.DefaultTable });
+                        var orderGuestStub = edit.AddOrderGuest($"CoffeeMachine with id {Config.Default.DeviceId}", newOrderStub);
+
+                        edit.AddOrderProductItem(1, product: product,
+                            orderStub: newOrderStub,
+                            orderGuestStub:orderGuestStub);
+
+                        // The payment amount is the sale's value, regardless of Quantity; only one
+                        // unit is ever added.
+                        edit.AddExternalPaymentItem(
+                            value: sale.Price, 
+                            isInAmountLimitPayment: true, 
+                            paymentType: CoffeeMachinePlugin.DefaultPaymentType, 
+                            orderStub: newOrderStub);
+
+                        var resultOrder = PluginContext.Operations.SubmitChanges(creds, edit);
+
+                        var orderToClose = resultOrder.Get(newOrderStub);
+                        var order = PluginContext.Operations.GetOrderById(orderToClose.Id);
+
+                        createdOrders.Add(order);
+                        PluginContext.Log.Info($"Order with id {order.Id} created");
                     }
-
-                    IReadOnlyList<IProduct> products =  PluginContext.Operations.GetActiveProducts();
-                    var pluCode = Helpers.ConvertPluToCode(sale.StockId);
-
-                    // The product is matched by its id against CodeExt; pluCode is computed but
-                    // not used in the match. A StockId that fails to parse throws and aborts the
-                    // whole cycle.
-                    IProduct product = products.Where(p => p.Id == sale.CodeExt.Value).FirstOrDefault();
-
-                    if (product == null)
+                    catch (Exception err)
                     {
-                        PluginContext.Log.Error($"Can not find product with index: {sale.CodeExt.Value} " +
-                                                $"for sale with id {sale.Id}");
-                        continue;
+                        PluginContext.Log.Error($"Error while creating order for sale with id: {sale.Id} {err}");
                     }
-
-                    IEditSession edit = PluginContext.Operations.CreateEditSession();
-                    var terminalGroup = PluginContext.Operations.GetTerminalsGroups();
-                    var newOrderStub = edit.CreateOrder(new List<ITable> { CoffeeMachinePlugin.DefaultTable });
-                    var orderGuestStub = edit.AddOrderGuest($"CoffeeMachine with id {Config.Default.DeviceId}", newOrderStub);
-
-                    edit.AddOrderProductItem(1, product: product,
-                        orderStub: newOrderStub,
-                        orderGuestStub:orderGuestStub);
-
-                    // The payment amount is the sale's value, regardless of Quantity; only one
-                    // unit is ever added.
-                    edit.AddExternalPaymentItem(
-                        value: sale.Price, 
-                        isInAmountLimitPayment: true, 
-                        paymentType: CoffeeMachinePlugin.DefaultPaymentType, 
-                        orderStub: newOrderStub);
-
-                    var resultOrder = PluginContext.Operations.SubmitChanges(creds, edit);
-
-                    var orderToClose = resultOrder.Get(newOrderStub);
-                    var order = PluginContext.Operations.GetOrderById(orderToClose.Id);
-
-                    createdOrders.Add(order);
-                    PluginContext.Log.Info($"Order with id {order.Id} created");
-
                 }
 
                 // Payment happens after every order has been created. A failed payment leaves its
@@ -138,9 +145,8 @@ namespace Get.Front.Plugin.CoffeeMachine
                     }
                 }
 
-                // The sync time advances only when the whole cycle completes. If an exception
-                // occurs earlier, the same window is fetched again next time, and orders already
-                // created in this cycle can be created a second time.
+                // The sync time advances only when the whole cycle completes. If the login or the
+                // fetch fails, the same window is fetched again next time.
                 DbManager.UpdateCachedValueByKey(nextUpdate, Consts.LastUpdateKey);
             }
             catch (Exception err)

@@ -60,7 +60,9 @@ namespace Get.Front.Plugin.CoffeeMachine.Tests
         [Fact]
         public void StartTurnsEachKnownSaleOfTheDeviceIntoOneClosedOrder()
         {
-            WriteSales((1, Espresso, 120m), (1, null, 120m), (1, Guid.NewGuid(), 90m), (1, Latte, 200m), (2, Espresso, 120m));
+            WriteSales((1, Espresso, 120m), (1, null, 120m), (1, Guid.NewGuid(), 90m), (1, Espresso, 120m), (1, Latte, 200m), (2, Espresso, 120m));
+            // The fourth sale's stock id can't be parsed: that sale is skipped and the cycle goes on.
+            File.WriteAllText(salesPath, File.ReadAllText(salesPath).Replace("P103X", "PX"));
 
             var plugin = new CoffeeMachinePlugin();
             Assert.Contains("Get.Front.Plugin.CoffeeMachine: Плагин успешно запущен!", front.Notifications);
@@ -116,6 +118,35 @@ namespace Get.Front.Plugin.CoffeeMachine.Tests
             Assert.Contains(error, front.Errors);
             Assert.Empty(front.Orders);
             Assert.Equal(Seed, DbManager.GetValueByKey(Consts.LastUpdateKey));
+        }
+
+        [Fact]
+        public void StartOnTerminalThatIsNoGroupsMainShowsErrorInsteadOfThrowing()
+        {
+            front.HostTerminal = new Terminal();
+
+            new CoffeeMachinePlugin();
+
+            Assert.Contains("Get.Front.Plugin.CoffeeMachine: Не удается найти стол по умолчанию для этого терминала", front.Errors);
+            Assert.Empty(front.Notifications);
+        }
+
+        [Fact]
+        public void RestartWithinOneIntervalLeavesOneLoop()
+        {
+            WriteSales();
+            DbManager.InitDb();
+            SalesDownloaderJob.Start();
+            SalesDownloaderJob.Stop();
+            SalesDownloaderJob.Start();
+            Thread.Sleep(1500);
+            var before = front.LogLines.Count(l => l.Contains("Login response received"));
+            Thread.Sleep(2000);
+            var cycles = front.LogLines.Count(l => l.Contains("Login response received")) - before;
+            SalesDownloaderJob.Stop();
+
+            // Between 1.5 s and 3.5 s the new loop logs in twice; the stopped one must not go on.
+            Assert.InRange(cycles, 1, 3);
         }
 
         private void WriteSales(params (int Device, Guid? CodeExt, decimal Value)[] sales)

@@ -84,5 +84,14 @@ namespace Get.Front.Plugin.CoffeeMachine.Properties {
                 return ((bool)(this["PrintInfo"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("12344321")]
+        public string Pin {
+            get {
+                return ((string)(this["Pin"]));
+            }
+        }
     }
 }
