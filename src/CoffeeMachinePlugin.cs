@@ -45,7 +45,7 @@ namespace Get.Front.Plugin.CoffeeMachine
             // The database must be ready before the first read and before the sync job starts.
             DbManager.InitDb();
 
-            PluginContext.Log.Info("last update: " + DbManager.GetValueByKey("last_update"));
+            PluginContext.Log.Info("last update: " + DbManager.GetValueByKey(Consts.LastUpdateKey));
 
             // A missing or unknown payment type returns early, so no login happens and the job
             // never starts.

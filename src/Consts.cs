@@ -3,7 +3,7 @@ namespace Get.Front.Plugin.CoffeeMachine
     public static class Consts
     {
         /// <summary>
-        /// Must equal the key that InitDb seeds, or reads return null and updates change nothing.
+        /// The key of the stored sync time, seeded by InitDb.
         /// </summary>
         public const string LastUpdateKey = "last_update";
     }

@@ -39,7 +39,7 @@ namespace Get.Front.Plugin.CoffeeMachine
                     // The key and seed value are placed into the SQL text directly, so they must
                     // not contain a single quote. The seed is in the sortable "s" format that
                     // later sync times also use.
-                    var prepQuery = string.Format(INIT_CACHE, "last_update", "2024-03-13T20:08:48");
+                    var prepQuery = string.Format(INIT_CACHE, Consts.LastUpdateKey, "2024-03-13T20:08:48");
 
                     using (var command = new SQLiteCommand(conn))
                     {
