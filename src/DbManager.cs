@@ -70,13 +70,11 @@ namespace Get.Front.Plugin.CoffeeMachine
                 conn.ConnectionString = connectionString;
                 conn.Open();
 
-                var prepQuery = GET_CACHED_VALUES;
-
                 var value = "";
 
                 using (var cmd = new SQLiteCommand(conn))
                 {
-                    cmd.CommandText = prepQuery;
+                    cmd.CommandText = GET_CACHED_VALUES;
                     cmd.CommandType = CommandType.Text;
                     cmd.Parameters.AddWithValue("@key", key);
 
@@ -111,11 +109,9 @@ namespace Get.Front.Plugin.CoffeeMachine
             conn.ConnectionString = connectionString;
             conn.Open();
 
-            var prepQuery = UPDATE_CACHED_VALUE;
-
             using (var cmd = new SQLiteCommand(conn))
             {
-                cmd.CommandText = prepQuery;
+                cmd.CommandText = UPDATE_CACHED_VALUE;
                 cmd.CommandType = CommandType.Text;
                 cmd.Parameters.AddWithValue("@value", newValue);
                 cmd.Parameters.AddWithValue("@key", key);

@@ -98,7 +98,6 @@ namespace Get.Front.Plugin.CoffeeMachine
                         }
 
                         IEditSession edit = PluginContext.Operations.CreateEditSession();
-                        var terminalGroup = PluginContext.Operations.GetTerminalsGroups();
                         var newOrderStub = edit.CreateOrder(new List<ITable> { CoffeeMachinePlugin.DefaultTable });
                         var orderGuestStub = edit.AddOrderGuest($"CoffeeMachine with id {Config.Default.DeviceId}", newOrderStub);
 

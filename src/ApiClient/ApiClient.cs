@@ -41,8 +41,7 @@ namespace Get.Front.Plugin.CoffeeMachine.ApiClient
                 {
                     var result = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
                     PluginContext.Log.Info("Response: \n" + result);
-                    List<GetSalesResp> resp = JsonConvert.DeserializeObject<List<GetSalesResp>>(result);
-                    return resp;
+                    return JsonConvert.DeserializeObject<List<GetSalesResp>>(result);
                 }
             }
             catch (WebException err)
@@ -83,8 +82,7 @@ namespace Get.Front.Plugin.CoffeeMachine.ApiClient
                 {
                     var responseResult = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
                     PluginContext.Log.Info("Login response received");
-                    LoginResp resp = JsonConvert.DeserializeObject<LoginResp>(responseResult);
-                    return resp;
+                    return JsonConvert.DeserializeObject<LoginResp>(responseResult);
                 }
             }
             catch (WebException err)
