@@ -23,7 +23,6 @@ namespace Get.Front.Plugin.CoffeeMachine
     public static class SalesDownloaderJob
     {
         private static CancellationTokenSource cancelTokenSource;
-        private static CancellationToken cancellationToken;
 
         /// <summary>
         /// Each cycle waits first and then syncs, so the first sync runs one full interval after
@@ -32,8 +31,7 @@ namespace Get.Front.Plugin.CoffeeMachine
         public static void Start()
         {
             cancelTokenSource = new CancellationTokenSource();
-            cancellationToken = cancelTokenSource.Token;
-            var token = cancellationToken;
+            var token = cancelTokenSource.Token;
 
             Task.Run(() =>
             {
