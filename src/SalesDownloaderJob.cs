@@ -45,7 +45,7 @@ namespace Get.Front.Plugin.CoffeeMachine
 
         public static void Stop()
         {
-            cancelTokenSource.Cancel();
+            cancelTokenSource?.Cancel();
             PluginContext.Log.Info("SalesDownloaderJob stopped");
         }
 
